@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace ProfileBackupTool.Tests
+{
+    public sealed class TransferEngineTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "pbt-" + Guid.NewGuid().ToString("N"));
+        private readonly string source;
+        private readonly string destination;
+        private readonly List<string> log = new List<string>();
+
+        public TransferEngineTests()
+        {
+            source = Path.Combine(root, "source");
+            destination = Path.Combine(root, "destination");
+            Write(destination, "config.json", "old");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        private static void Write(string folder, string relative, string text)
+        {
+            var path = Path.Combine(folder, relative.Replace('\\', Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        private static string Read(string folder, string relative)
+        {
+            return File.ReadAllText(Path.Combine(folder, relative.Replace('\\', Path.DirectorySeparatorChar)));
+        }
+
+        // Every folder and file of the destination outside the state folder, with file contents.
+        private string[] Tree()
+        {
+            return Directory.GetFileSystemEntries(destination, "*", SearchOption.AllDirectories)
+                .Select(p => p.Substring(destination.Length + 1))
+                .Where(p => !p.StartsWith(TransferEngine.StateName, StringComparison.Ordinal))
+                .Select(p => File.Exists(Path.Combine(destination, p)) ? p + "=" + Read(destination, p) : p)
+                .OrderBy(p => p, StringComparer.Ordinal).ToArray();
+        }
+
+        private TransferEngine Engine()
+        {
+            return new TransferEngine(destination, log.Add);
+        }
+
+        private int Snapshots()
+        {
+            var path = Path.Combine(destination, TransferEngine.StateName, "snapshots");
+            return Directory.Exists(path) ? Directory.GetDirectories(path).Length : 0;
+        }
+
+        [Fact]
+        public void CopyImportsInScopeFilesAndSkipsIdenticalOnes()
+        {
+            Write(source, "config.json", "new");
+            Write(source, "config\\a.ini", "ini");
+            Write(source, "config\\a.exe", "exe");
+            Write(source, "profiles\\sub\\p.json", "profile");
+            Write(source, "template\\nametag\\n.png", "nametag");
+            Write(source, "other\\o.json", "other");
+
+            Engine().Copy(source);
+
+            Assert.Equal(new[] { "config", "config.json=new", "config/a.ini=ini", "profiles", "profiles/sub", "profiles/sub/p.json=profile",
+                "templates", "templates/nametag", "templates/nametag/n.png=nametag" }, Tree().Select(p => p.Replace('\\', '/')));
+            Assert.Equal(1, Snapshots());
+
+            log.Clear();
+            Engine().Copy(source);
+            Assert.Contains("完成：全部 4 個檔案已一致，無需覆蓋。", log);
+            Assert.Equal(1, Snapshots());
+        }
+
+        [Fact]
+        public void CopyRefusesWithoutChangingTheDestination()
+        {
+            Write(source, "config.json", "new");
+            Write(source, "other\\readme.md", "text");
+            Write(destination, "inner\\config.json", "inner");
+            var before = Tree();
+            var refusals = new Dictionary<string, string>
+            {
+                { destination, "來源與目標需為不同且互不包含的資料夾。" },
+                { Path.Combine(destination, "inner"), "來源與目標需為不同且互不包含的資料夾。" },
+                { Path.Combine(root, "missing"), "來源資料夾不存在，請重新選擇。" },
+                { Path.Combine(source, "other"), "來源未找到指定項目的檔案，尚未覆蓋任何資料。" },
+            };
+            foreach (var refusal in refusals)
+            {
+                Assert.Equal(refusal.Value, Assert.Throws<IOException>(() => Engine().Copy(refusal.Key)).Message);
+            }
+            using (new FileStream(Path.Combine(destination, TransferEngine.StateName, "transfer.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.Equal("這個資料夾已有另一個備份／還原工作正在執行。", Assert.Throws<IOException>(() => Engine().Copy(source)).Message);
+            }
+            Assert.Equal(before, Tree());
+        }
+    }
+}
