@@ -426,7 +426,7 @@ namespace ProfileBackupTool
                         {
                             // These are stored relative to the destination. Sorting by length
                             // later creates parents before children.
-                            createdDirectories.Add(parent.Substring(destination.TrimEnd('\\').Length + 1));
+                            createdDirectories.Add(parent.Substring(destination.TrimEnd('\\').Length + 1).Replace(Path.DirectorySeparatorChar, '\\'));
                         }
                     }
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace ProfileBackupTool.Tests
@@ -103,6 +104,73 @@ namespace ProfileBackupTool.Tests
                 Assert.Equal("這個資料夾已有另一個備份／還原工作正在執行。", Assert.Throws<IOException>(() => Engine().Copy(source)).Message);
             }
             Assert.Equal(before, Tree());
+        }
+
+        private string[] Manifests()
+        {
+            return Directory.GetFiles(Path.Combine(destination, TransferEngine.StateName, "snapshots"), "manifest.xml", SearchOption.AllDirectories)
+                .OrderBy(p => p, StringComparer.Ordinal).ToArray();
+        }
+
+        private void ImportNewFiles()
+        {
+            Write(source, "config.json", "new");
+            Write(source, "templates\\medal\\m.png", "medal");
+            Write(source, "profiles\\sub\\b.json", "profile");
+            Engine().Copy(source);
+        }
+
+        [Fact]
+        public void RollbackUndoesOneImportAtATime()
+        {
+            var before = Tree();
+            ImportNewFiles();
+            Engine().Rollback();
+            Assert.Equal(before, Tree());
+
+            Engine().Copy(source);
+            var first = Tree();
+            Write(source, "config.json", "newer");
+            Engine().Copy(source);
+            Engine().Rollback();
+            Assert.Equal(first, Tree());
+            Engine().Rollback();
+            Assert.Equal(before, Tree());
+            Assert.Equal("目前沒有待還原的成功匯入紀錄。", Assert.Throws<IOException>(() => Engine().Rollback()).Message);
+        }
+
+        [Fact]
+        public void CopyFirstUndoesAnInterruptedImport()
+        {
+            ImportNewFiles();
+            var manifest = Manifests().Single();
+            var journal = XElement.Load(manifest);
+            journal.SetAttributeValue("status", "Applying");
+            journal.Save(manifest);
+            Write(source, "config.json", "newer");
+            log.Clear();
+
+            Engine().Copy(source);
+
+            Assert.InRange(log.IndexOf("發現上次中斷的工作，先還原。"), 0, log.FindIndex(line => line.StartsWith("來源：", StringComparison.Ordinal)));
+            Assert.Equal("RolledBack", (string)XElement.Load(manifest).Attribute("status"));
+            Assert.Equal(2, Manifests().Length);
+            Assert.Equal("newer", Read(destination, "config.json"));
+        }
+
+        [Fact]
+        public void RollbackRefusesWhatItCannotRestoreSafely()
+        {
+            ImportNewFiles();
+            Write(destination, "profiles\\sub\\b.json", "edited");
+            var edited = Tree();
+            Assert.StartsWith("檔案在匯入後另有修改，已保留現況：profiles", Assert.Throws<IOException>(() => Engine().Rollback()).Message);
+            Assert.Equal(edited, Tree());
+
+            var moved = Path.Combine(root, "moved");
+            Directory.Move(destination, moved);
+            Assert.Equal("備份紀錄屬於另一個目標資料夾，請將工具放回原資料夾還原。",
+                Assert.Throws<IOException>(() => new TransferEngine(moved, log.Add).Rollback()).Message);
         }
     }
 }
