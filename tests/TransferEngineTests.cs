@@ -53,12 +53,6 @@ namespace ProfileBackupTool.Tests
             return new TransferEngine(destination, log.Add);
         }
 
-        private int Snapshots()
-        {
-            var path = Path.Combine(destination, TransferEngine.StateName, "snapshots");
-            return Directory.Exists(path) ? Directory.GetDirectories(path).Length : 0;
-        }
-
         [Fact]
         public void CopyImportsInScopeFilesAndSkipsIdenticalOnes()
         {
@@ -73,12 +67,12 @@ namespace ProfileBackupTool.Tests
 
             Assert.Equal(new[] { "config", "config.json=new", "config/a.ini=ini", "profiles", "profiles/sub", "profiles/sub/p.json=profile",
                 "templates", "templates/nametag", "templates/nametag/n.png=nametag" }, Tree().Select(p => p.Replace('\\', '/')));
-            Assert.Equal(1, Snapshots());
+            Assert.Single(Manifests());
 
             log.Clear();
             Engine().Copy(source);
             Assert.Contains("完成：全部 4 個檔案已一致，無需覆蓋。", log);
-            Assert.Equal(1, Snapshots());
+            Assert.Single(Manifests());
         }
 
         [Fact]
