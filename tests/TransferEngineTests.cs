@@ -102,8 +102,7 @@ namespace ProfileBackupTool.Tests
 
         private string[] Manifests()
         {
-            return Directory.GetFiles(Path.Combine(destination, TransferEngine.StateName, "snapshots"), "manifest.xml", SearchOption.AllDirectories)
-                .OrderBy(p => p, StringComparer.Ordinal).ToArray();
+            return Directory.GetFiles(Path.Combine(destination, TransferEngine.StateName, "snapshots"), "manifest.xml", SearchOption.AllDirectories);
         }
 
         private void ImportNewFiles()
