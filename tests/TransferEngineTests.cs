@@ -160,10 +160,15 @@ namespace ProfileBackupTool.Tests
             Assert.StartsWith("檔案在匯入後另有修改，已保留現況：profiles", Assert.Throws<IOException>(() => Engine().Rollback()).Message);
             Assert.Equal(edited, Tree());
 
-            var moved = Path.Combine(root, "moved");
-            Directory.Move(destination, moved);
+            var copy = Path.Combine(root, "copy");
+            foreach (var file in Directory.GetFiles(destination, "*", SearchOption.AllDirectories))
+            {
+                var target = copy + file.Substring(destination.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
             Assert.Equal("備份紀錄屬於另一個目標資料夾，請將工具放回原資料夾還原。",
-                Assert.Throws<IOException>(() => new TransferEngine(moved, log.Add).Rollback()).Message);
+                Assert.Throws<IOException>(() => new TransferEngine(copy, log.Add).Rollback()).Message);
         }
     }
 }
