@@ -13,7 +13,7 @@ namespace ProfileBackupTool
         /// The state folder lives inside the destination, so locks and snapshots travel with it.
         /// </summary>
         public const string StateName = ".profile_backup_tool";
-        private static readonly StringComparison IC = StringComparison.OrdinalIgnoreCase;
+        private static readonly StringComparison IgnoreCase = StringComparison.OrdinalIgnoreCase;
         private readonly string destination;
         private readonly string state;
         private readonly Action<string> log;
@@ -38,7 +38,7 @@ namespace ProfileBackupTool
         {
             // A separator is required after the root, so "C:\data2" is not inside "C:\data", and a
             // path equal to root is not inside it.
-            return path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, IC);
+            return path.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, IgnoreCase);
         }
 
         private static void NoLinks(string path)
@@ -67,7 +67,7 @@ namespace ProfileBackupTool
                 var typedSuffix = false;
                 foreach (var suffix in new[] { ".bak", ".backup", ".old" })
                 {
-                    if (dataName.EndsWith(suffix, IC))
+                    if (dataName.EndsWith(suffix, IgnoreCase))
                     {
                         dataName = dataName.Substring(0, dataName.Length - suffix.Length);
                         typedSuffix = true;
@@ -79,8 +79,8 @@ namespace ProfileBackupTool
                     break;
                 }
             }
-            return new[] { ".json", ".txt", ".ini", ".cfg", ".conf", ".yaml", ".yml", ".toml", ".xml", ".config", ".env", ".properties" }.Any(extension => dataName.EndsWith(extension, IC))
-                || dataName.Equals("config", IC) || dataName.Equals("settings", IC);
+            return new[] { ".json", ".txt", ".ini", ".cfg", ".conf", ".yaml", ".yml", ".toml", ".xml", ".config", ".env", ".properties" }.Any(extension => dataName.EndsWith(extension, IgnoreCase))
+                || dataName.Equals("config", IgnoreCase) || dataName.Equals("settings", IgnoreCase);
         }
 
         private static bool RootConfigFile(string name)
@@ -90,14 +90,14 @@ namespace ProfileBackupTool
             {
                 return false;
             }
-            return DataConfigFile(name) && (name.IndexOf("config", IC) >= 0 || name.IndexOf("settings", IC) >= 0
-                || name.Equals("discord_url.txt", IC) || name.Equals("drop_discord_url.txt", IC));
+            return DataConfigFile(name) && (name.IndexOf("config", IgnoreCase) >= 0 || name.IndexOf("settings", IgnoreCase) >= 0
+                || name.Equals("discord_url.txt", IgnoreCase) || name.Equals("drop_discord_url.txt", IgnoreCase));
         }
 
         private static bool Allowed(string relative)
         {
-            if (!RootConfigFile(relative) && !new[] { "profiles\\", "templates\\medal\\", "templates\\nametag\\", "templates\\player\\" }.Any(prefix => relative.StartsWith(prefix, IC))
-                && (!new[] { "config\\", "configs\\", "settings\\" }.Any(prefix => relative.StartsWith(prefix, IC))
+            if (!RootConfigFile(relative) && !new[] { "profiles\\", "templates\\medal\\", "templates\\nametag\\", "templates\\player\\" }.Any(prefix => relative.StartsWith(prefix, IgnoreCase))
+                && (!new[] { "config\\", "configs\\", "settings\\" }.Any(prefix => relative.StartsWith(prefix, IgnoreCase))
                     || !DataConfigFile(Path.GetFileName(relative))))
             {
                 return false;
@@ -107,7 +107,7 @@ namespace ProfileBackupTool
 
         private static bool AllowedDirectory(string relative)
         {
-            return relative.Equals("templates", IC) || new[] { "profiles", "templates\\medal", "templates\\nametag", "templates\\player", "config", "configs", "settings" }.Any(scope => relative.Equals(scope, IC) || relative.StartsWith(scope + "\\", IC));
+            return relative.Equals("templates", IgnoreCase) || new[] { "profiles", "templates\\medal", "templates\\nametag", "templates\\player", "config", "configs", "settings" }.Any(scope => relative.Equals(scope, IgnoreCase) || relative.StartsWith(scope + "\\", IgnoreCase));
         }
 
         private static string Child(string root, string relative, bool scoped)
@@ -315,7 +315,7 @@ namespace ProfileBackupTool
             var document = XElement.Load(path);
             // The manifest belongs to one destination, compared case-insensitively. A snapshot
             // folder moved with the tool elsewhere is refused.
-            if (!string.Equals((string)document.Attribute("destination"), destination, IC))
+            if (!string.Equals((string)document.Attribute("destination"), destination, IgnoreCase))
             {
                 throw new IOException("備份紀錄屬於另一個目標資料夾，請將工具放回原資料夾還原。");
             }
@@ -344,7 +344,7 @@ namespace ProfileBackupTool
             var source = Full(sourcePath);
             NoLinks(source);
             // Source and destination must be separate, and neither may contain the other.
-            if (string.Equals(source, destination, IC) || Inside(source, destination) || Inside(destination, source))
+            if (string.Equals(source, destination, IgnoreCase) || Inside(source, destination) || Inside(destination, source))
             {
                 throw new IOException("來源與目標需為不同且互不包含的資料夾。");
             }
