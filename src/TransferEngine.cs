@@ -45,13 +45,13 @@ namespace ProfileBackupTool
         {
             // Every existing ancestor up to the drive root is checked. GetDirectoryName returns
             // null at the root, which ends the loop.
-            for (var one = Full(path); !string.IsNullOrEmpty(one); one = Path.GetDirectoryName(one))
+            for (var ancestor = Full(path); !string.IsNullOrEmpty(ancestor); ancestor = Path.GetDirectoryName(ancestor))
             {
-                if (File.Exists(one) || Directory.Exists(one))
+                if (File.Exists(ancestor) || Directory.Exists(ancestor))
                 {
-                    if ((File.GetAttributes(one) & FileAttributes.ReparsePoint) != 0)
+                    if ((File.GetAttributes(ancestor) & FileAttributes.ReparsePoint) != 0)
                     {
-                        throw new IOException("遇到連結／junction，已停止：" + one);
+                        throw new IOException("遇到連結／junction，已停止：" + ancestor);
                     }
                 }
             }
@@ -64,17 +64,17 @@ namespace ProfileBackupTool
             var dataName = name;
             while (true)
             {
-                var typedSuffix = false;
+                var stripped = false;
                 foreach (var suffix in new[] { ".bak", ".backup", ".old" })
                 {
                     if (dataName.EndsWith(suffix, IgnoreCase))
                     {
                         dataName = dataName.Substring(0, dataName.Length - suffix.Length);
-                        typedSuffix = true;
+                        stripped = true;
                         break;
                     }
                 }
-                if (!typedSuffix)
+                if (!stripped)
                 {
                     break;
                 }
